@@ -66,7 +66,7 @@ public class SettingsRow : MonoBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)] public void ActionSelect(int valueIndex) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ActionNavigate() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ActionSetFromSlider() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ActionBack() => settingsMenu.GoBackFromCatagory();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ActionBack() { }
 
     public void SetNavigation(SettingsRow up, SettingsRow down) {
         selectOnUp = up;

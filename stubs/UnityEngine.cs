@@ -196,19 +196,10 @@ namespace UnityEngine {
     }
 
     public class Behaviour : Component {
-        private bool isEnabled = true;
         [NonSerialized] internal bool awoken, started;
 
-        public bool enabled {
-            get => isEnabled;
-            set {
-                if (isEnabled == value) return;
-                isEnabled = value;
-                if (value && awoken && gameObject.activeInHierarchy) Engine.Call(this, "OnEnable");
-            }
-        }
-
-        public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour {
