@@ -214,8 +214,8 @@ namespace BigCamera
             // transforms are copied, then the rows are destroyed.
             var slots = category.rows;
             var toggleTemplate = FindRow(menu.catagoryControls, (SettingsType)41);
-            var sliderTemplate = FindRow(menu.catagoryGraphics, (SettingsType)33);
-            var choiceTemplate = FindRow(menu.catagoryControls, (SettingsType)44);
+            var choiceTemplate = FindRow(menu.catagoryGraphics, (SettingsType)33);
+            var sliderTemplate = FindRow(menu.catagoryControls, (SettingsType)44);
 
             // When the definitions don't fit, one slot goes to the page row. For example, 9
             // definitions and 6 slots give 5 rows per page and 2 pages.
@@ -229,7 +229,7 @@ namespace BigCamera
 
             if (paged)
             {
-                pager.PageRow = CloneRow(sliderTemplate, slots[0], pager.Positions[0],
+                pager.PageRow = CloneRow(choiceTemplate, slots[0], pager.Positions[0],
                     new Item { Title = "PAGE", Type = PageType });
                 // With wrap off, paging stops at the first and last page instead of cycling.
                 pager.PageRow.wrap = false;
@@ -241,7 +241,7 @@ namespace BigCamera
             {
                 var def = defs[i];
                 var template = def.Type == ToggleRow ? toggleTemplate
-                    : def.Type == ChoiceRow ? sliderTemplate : choiceTemplate;
+                    : def.Type == ChoiceRow ? choiceTemplate : sliderTemplate;
                 // Every row starts at the first slot position, and ShowPage moves the visible ones
                 // into place.
                 rows[i] = CloneRow(template, slots[0], pager.Positions[0], def);
