@@ -280,18 +280,18 @@ namespace BigCamera
 
             var controlsButton = menu.catagoryControls.catagoryButton.GetComponent<Button>();
             var sidebar = FindCommonParent(controlsButton.transform, menu.catagoryAudio.catagoryButton.transform);
-            var under = FindChildUnder(controlsButton.transform, sidebar);
-            var siblingUnder = FindChildUnder(menu.catagoryAudio.catagoryButton.transform, sidebar);
+            var controlsEntry = FindChildUnder(controlsButton.transform, sidebar);
+            var audioEntry = FindChildUnder(menu.catagoryAudio.catagoryButton.transform, sidebar);
             // The new button goes after the last sidebar child. It is offset by the spacing
             // between the Controls and Audio entries.
             var bottom = sidebar.GetChild(sidebar.childCount - 1);
             // If the last child has no button, navigation links from the Controls button instead.
             var bottomButton = bottom.GetComponentInChildren<Button>(true) ?? controlsButton;
 
-            var holder = UnityEngine.Object.Instantiate(under.gameObject, sidebar, false);
+            var holder = UnityEngine.Object.Instantiate(controlsEntry.gameObject, sidebar, false);
             holder.name = "BigCamera Category";
             holder.transform.SetAsLastSibling();
-            holder.transform.localPosition = bottom.localPosition + under.localPosition - siblingUnder.localPosition;
+            holder.transform.localPosition = bottom.localPosition + controlsEntry.localPosition - audioEntry.localPosition;
 
             var ours = holder.GetComponentInChildren<Button>(true);
             ours.GetComponentInChildren<LocalizedText>(true).Change("Big Camera", LocalizedText.DisplayType.NoColor);
@@ -391,14 +391,14 @@ namespace BigCamera
             return child;
         }
 
-        private static void LinkNavigation(SettingsMenu menu, Button controlsButton, Button ours)
+        private static void LinkNavigation(SettingsMenu menu, Button bottomButton, Button ours)
         {
-            var a = controlsButton.navigation;
+            var a = bottomButton.navigation;
             var b = ours.navigation;
             a.selectOnDown = ours;
-            b.selectOnUp = controlsButton;
+            b.selectOnUp = bottomButton;
             b.selectOnDown = menu.catagoryGeneral.catagoryButton;
-            controlsButton.navigation = a;
+            bottomButton.navigation = a;
             ours.navigation = b;
         }
 
