@@ -6,7 +6,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Audio;
-using SystemFloat = System.Single;
 
 namespace BigCamera {
     // The local mic drives your own lipsync, and the same mic can be played back
@@ -48,14 +47,14 @@ namespace BigCamera {
         }
 
         private void Awake() {
-            buffer = new Il2CppStructArray<SystemFloat>(Window);
-            copy = new Il2CppStructArray<SystemFloat>(CopyWindow);
+            buffer = new Il2CppStructArray<float>(Window);
+            copy = new Il2CppStructArray<float>(CopyWindow);
         }
 
         private void Update() {
             // toggle the loopback
             if (Input.GetKeyDown(KeyCode.F8)) {
-                MicVoice.LoopbackOn = !MicVoice.LoopbackOn;
+                LoopbackOn = !LoopbackOn;
             }
             
             if (restart) {
@@ -197,31 +196,31 @@ namespace BigCamera {
 
             // Playback trails the write head by frequency/20 samples, 2400 at 48000 Hz (50 ms), so
             // it reads data that has already been copied.
-            int ahead = Wrap(head - clip.frequency / 20, len);
+            int playPos = Wrap(head - clip.frequency / 20, len);
             if (!source.isPlaying) {
-                source.timeSamples = ahead;
+                source.timeSamples = playPos;
                 source.Play();
             }
 
             source.volume = Plugin.LoopbackVolume.Value;
 
             // only resync if it drifts far
-            int dist = Math.Abs(source.timeSamples - ahead);
+            int dist = Math.Abs(source.timeSamples - playPos);
             // min(dist, len - dist) measures the distance around the loop. The threshold is
             // 48000/7 = 6857 samples (about 143 ms), so small drift is tolerated without audible
             // skips.
             if (Math.Min(dist, len - dist) > clip.frequency / 7) {
-                source.timeSamples = ahead;
+                source.timeSamples = playPos;
             }
         }
 
         private void CreateSource() {
             // The source is parented to the lip transform when the model has one, otherwise to the
             // player root, so 3D playback comes from the mouth.
-            var head = (local.looks != null && local.lips != null && local.lips.lipTransform != null)
+            var parent = (local.looks != null && local.lips != null && local.lips.lipTransform != null)
                 ? local.lips.lipTransform : local.transform;
             var go = new GameObject("BigCamera_VoiceLoopback");
-            go.transform.SetParent(head, false);
+            go.transform.SetParent(parent, false);
             source = go.AddComponent<AudioSource>();
             source.clip = mirror;
             source.loop = true;
